@@ -84,7 +84,7 @@ namespace JavaSignUpdater
                     int version = 1;
                     bool anyOldFileExists = false;
 
-                    service.Url = new Uri(@"http://updates.signservice.example/Dys/IntegrationMAnagement/DataAccessingServices.asmx").ToString();
+                    service.Url = new Uri(Properties.Settings.Default.JavaSignUpdater_BIZDocsJSU_DataAccessingServices).ToString();
 
                     if (File.Exists(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"))
                         minOsVersion = Convert.ToInt32(File.ReadAllText(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"));
