@@ -44,8 +44,9 @@ public class UpdateJobTests
         using Process server = Mono(folder, Root + "stubs/UpdateServer/bin/Debug/net48/UpdateServer.exe", stub, "files", "2", "save/");
         for (int tries = 0; tries < 50; tries++)
             try { new TcpClient("127.0.0.1", port).Dispose(); break; } catch (SocketException) { Thread.Sleep(200); }
-        Assert.True(Mono(folder, "JavaSignUpdater.exe").WaitForExit(60000));
+        bool exited = Mono(folder, "JavaSignUpdater.exe").WaitForExit(60000);
         server.Kill();
+        Assert.True(exited);
         return server.StandardOutput.ReadToEnd().Trim();
     }
 
