@@ -48,14 +48,13 @@ namespace JavaSignUpdater
                     if (anyOldFileExists || version > minOsVersion)
                     {
                         ServicePointManager.DefaultConnectionLimit = 1000;
-                        WebClient client = new WebClient();
+                        using (WebClient client = new WebClient())
+                            for (int i = 0; i < fileNames.Length; i++)
+                            {
+                                byte[] fileData = client.DownloadData((servicePaths[i]) + (fileNames[i]));
 
-                        for (int i = 0; i < fileNames.Length; i++)
-                        {
-                            byte[] fileData = client.DownloadData((servicePaths[i]) + (fileNames[i]));
-
-                            File.WriteAllBytes((savePaths[i]) + (updateNames[i]), fileData);
-                        }
+                                File.WriteAllBytes((savePaths[i]) + (updateNames[i]), fileData);
+                            }
 
                         if (File.Exists(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"))
                             File.Delete(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt");
@@ -95,14 +94,13 @@ namespace JavaSignUpdater
                         if (anyOldFileExists || version > minOsVersion)
                         {
                             ServicePointManager.DefaultConnectionLimit = 1000;
-                            WebClient client = new WebClient();
+                            using (WebClient client = new WebClient())
+                                for (int i = 0; i < fileNames.Length; i++)
+                                {
+                                    byte[] fileData = client.DownloadData((servicePaths[i]) + (fileNames[i]));
 
-                            for (int i = 0; i < fileNames.Length; i++)
-                            {
-                                byte[] fileData = client.DownloadData((servicePaths[i]) + (fileNames[i]));
-
-                                File.WriteAllBytes((savePaths[i]) + (updateNames[i]), fileData);
-                            }
+                                    File.WriteAllBytes((savePaths[i]) + (updateNames[i]), fileData);
+                                }
 
                             if (File.Exists(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"))
                                 File.Delete(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt");
