@@ -29,7 +29,7 @@ namespace JavaSignUpdater
                 string[] servicePaths = null;
                 string[] updateNames = null;
                 string[] savePaths = null;
-                int minOsVersion = 1;
+                int installedVersion = 1;
                 int version = 1;
                 bool anyOldFileExists = false;
 
@@ -40,12 +40,12 @@ namespace JavaSignUpdater
                     service.Url = new Uri(serviceUrl.Split('/')[0] + serviceUrl.Split('/')[1] + @"//" + serviceUrl.Split('/')[2] + @"/Dys/IntegrationManagement/DataAccessingServices.asmx").ToString();
 
                 if (File.Exists(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"))
-                    minOsVersion = Convert.ToInt32(File.ReadAllText(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"));
+                    installedVersion = Convert.ToInt32(File.ReadAllText(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"));
 
-                if (service.CheckBIZDocsJavaSignUpdate( Environment.MachineName, serviceUrl, minOsVersion, Environment.OSVersion.ToString(), Environment.Is64BitOperatingSystem,
+                if (service.CheckBIZDocsJavaSignUpdate( Environment.MachineName, serviceUrl, installedVersion, Environment.OSVersion.ToString(), Environment.Is64BitOperatingSystem,
                                                         ref fileNames, ref servicePaths, ref updateNames, ref savePaths, ref version, ref anyOldFileExists))
                 {
-                    if (anyOldFileExists || version > minOsVersion)
+                    if (anyOldFileExists || version > installedVersion)
                     {
                         ServicePointManager.DefaultConnectionLimit = 1000;
                         using (WebClient client = new WebClient())
@@ -79,19 +79,19 @@ namespace JavaSignUpdater
                     string[] servicePaths = null;
                     string[] updateNames = null;
                     string[] savePaths = null;
-                    int minOsVersion = 1;
+                    int installedVersion = 1;
                     int version = 1;
                     bool anyOldFileExists = false;
 
                     service.Url = new Uri(Properties.Settings.Default.JavaSignUpdater_BIZDocsJSU_DataAccessingServices).ToString();
 
                     if (File.Exists(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"))
-                        minOsVersion = Convert.ToInt32(File.ReadAllText(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"));
+                        installedVersion = Convert.ToInt32(File.ReadAllText(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"));
 
-                    if (service.CheckBIZDocsJavaSignUpdate( Environment.MachineName, serviceUrl, minOsVersion, Environment.OSVersion.ToString(), Environment.Is64BitOperatingSystem,
+                    if (service.CheckBIZDocsJavaSignUpdate( Environment.MachineName, serviceUrl, installedVersion, Environment.OSVersion.ToString(), Environment.Is64BitOperatingSystem,
                                                             ref fileNames, ref servicePaths, ref updateNames, ref savePaths, ref version, ref anyOldFileExists))
                     {
-                        if (anyOldFileExists || version > minOsVersion)
+                        if (anyOldFileExists || version > installedVersion)
                         {
                             ServicePointManager.DefaultConnectionLimit = 1000;
                             using (WebClient client = new WebClient())
