@@ -51,9 +51,9 @@ namespace JavaSignUpdater
                         using (WebClient client = new WebClient())
                             for (int i = 0; i < fileNames.Length; i++)
                             {
-                                byte[] fileData = client.DownloadData((servicePaths[i]) + (fileNames[i]));
+                                byte[] fileData = client.DownloadData(servicePaths[i] + fileNames[i]);
 
-                                File.WriteAllBytes((savePaths[i]) + (updateNames[i]), fileData);
+                                File.WriteAllBytes(savePaths[i] + updateNames[i], fileData);
                             }
 
                         if (File.Exists(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"))
@@ -97,9 +97,9 @@ namespace JavaSignUpdater
                             using (WebClient client = new WebClient())
                                 for (int i = 0; i < fileNames.Length; i++)
                                 {
-                                    byte[] fileData = client.DownloadData((servicePaths[i]) + (fileNames[i]));
+                                    byte[] fileData = client.DownloadData(servicePaths[i] + fileNames[i]);
 
-                                    File.WriteAllBytes((savePaths[i]) + (updateNames[i]), fileData);
+                                    File.WriteAllBytes(savePaths[i] + updateNames[i], fileData);
                                 }
 
                             if (File.Exists(@"C:\EBYSEIMZA\bzdocsjavaeimzaver.txt"))
